@@ -1,0 +1,7 @@
+namespace Sysmon_console
+{
+    class UnusedStub
+    {
+
+    }
+}
