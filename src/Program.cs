@@ -86,7 +86,7 @@ namespace Sysmon_console
             Console.WriteLine("json" + json);
             Console.WriteLine("\n");
             Console.WriteLine(" Requesting to Server for updating records in server");
-            var response = client.PostAsync("http://203.0.113.10/check.php",new StringContent(json,Encoding.UTF8,"application/json")).Result;
+            var response = client.PostAsync(Environment.GetEnvironmentVariable("API_URL") ?? "http://203.0.113.10/check.php",new StringContent(json,Encoding.UTF8,"application/json")).Result;
             Console.WriteLine("API Result :" + response.Content.ReadAsStringAsync().Result);
         }
     }
