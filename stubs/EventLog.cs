@@ -1,86 +1,68 @@
-// Stand-in for the Windows event log reader (System.Diagnostics.Eventing.Reader), compiled on
-// builds off Windows. It reads the XML file named by the environment variable EVENTLOG_XML, in the
-// form that `wevtutil qe <log> /f:RenderedXml /e:Events` writes, instead of a live event log.
-using System;
+// Stand-in for the Windows event log, built off Windows: reads the file named by EVENTLOG_XML,
+// as `wevtutil qe <log> /f:RenderedXml /e:Events` writes it.
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace System.Diagnostics.Eventing.Reader
 {
-    public enum PathType
-    {
-        LogName
-    }
+    public enum PathType { LogName }
 
     public class EventLogQuery
     {
+        internal string Path, Query;
+
         public EventLogQuery(string path, PathType pathType, string query)
         {
             Path = path;
             Query = query;
         }
-
-        internal string Path { get; }
-        internal string Query { get; }
     }
 
     public class EventLogReader
     {
-        internal static readonly XNamespace ns = "http://schemas.microsoft.com/win/2004/08/events/event";
-        private readonly IEnumerator<EventRecord> events;
+        private readonly Queue<EventRecord> events;
 
-        public EventLogReader(EventLogQuery eventQuery)
+        public EventLogReader(EventLogQuery query)
         {
-            Match timediff = Regex.Match(eventQuery.Query, @"timediff\(@SystemTime\)\s*<=\s*(\d+)");
-            DateTime since = timediff.Success
-                ? DateTime.UtcNow.AddMilliseconds(-double.Parse(timediff.Groups[1].Value, CultureInfo.InvariantCulture))
-                : DateTime.MinValue;
-            events = XDocument.Load(Environment.GetEnvironmentVariable("EVENTLOG_XML"))
-                .Root.Elements(ns + "Event")
-                .Select(e => new EventRecord(e))
-                .Where(e => e.LogName == eventQuery.Path && e.SystemTime >= since)
-                .ToList()
-                .GetEnumerator();
+            DateTime since = DateTime.Now.AddMilliseconds(-double.Parse(Regex.Match(query.Query, @"<= (\d+)").Groups[1].Value));
+            events = new Queue<EventRecord>(XDocument.Load(Environment.GetEnvironmentVariable("EVENTLOG_XML")).Root.Elements()
+                .Select(e => new EventRecord(e)).Where(e => e.LogName == query.Path && e.TimeCreated >= since));
         }
 
         public EventRecord ReadEvent()
         {
-            return events.MoveNext() ? events.Current : null;
+            return events.Count > 0 ? events.Dequeue() : null;
         }
     }
 
     public class EventRecord
     {
-        private static readonly XNamespace ns = EventLogReader.ns;
+        private static readonly XNamespace ns = "http://schemas.microsoft.com/win/2004/08/events/event";
         private readonly string message;
 
-        internal EventRecord(XElement element)
+        internal EventRecord(XElement e)
         {
-            XElement system = element.Element(ns + "System");
-            string recordId = (string)system.Element(ns + "EventRecordID");
-            RecordId = recordId == null ? (long?)null : long.Parse(recordId, CultureInfo.InvariantCulture);
-            Id = int.Parse((string)system.Element(ns + "EventID"), CultureInfo.InvariantCulture);
-            SystemTime = DateTime.Parse((string)system.Element(ns + "TimeCreated").Attribute("SystemTime"),
-                CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+            XElement system = e.Element(ns + "System");
+            RecordId = (long?)system.Element(ns + "EventRecordID");
+            Id = (int)system.Element(ns + "EventID");
+            TimeCreated = DateTime.Parse((string)system.Element(ns + "TimeCreated").Attribute("SystemTime"));
             MachineName = (string)system.Element(ns + "Computer");
             LogName = (string)system.Element(ns + "Channel");
-            message = (string)element.Element(ns + "RenderingInfo")?.Element(ns + "Message");
+            message = (string)e.Element(ns + "RenderingInfo")?.Element(ns + "Message");
         }
 
-        internal DateTime SystemTime { get; }
         public long? RecordId { get; }
         public int Id { get; }
-        public DateTime? TimeCreated => SystemTime.ToLocalTime();
+        public DateTime? TimeCreated { get; }
         public string MachineName { get; }
         public string LogName { get; }
 
+        // The XML parser reads Windows' CRLF line ends as LF.
         public string FormatDescription()
         {
-            // The XML parser turns Windows' CRLF line ends into LF; the real reader gives CRLF.
-            return message?.Replace("\r\n", "\n").Replace("\n", "\r\n");
+            return message?.Replace("\n", "\r\n");
         }
     }
 }
