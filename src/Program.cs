@@ -46,7 +46,7 @@ namespace Sysmon_console
             Console.WriteLine("Requesting Records for last 5 minutes. ");
             var query = new EventLogQuery(eventLogName, PathType.LogName, condStr);
             
-            var reader = new EventLogReader(query);
+            using var reader = new EventLogReader(query);
 
             EventRecord eventRecord;
             while ((eventRecord = reader.ReadEvent()) != null)
@@ -70,6 +70,7 @@ namespace Sysmon_console
 
                     lastEventRecordId = Convert.ToInt32(eventRecord.RecordId);
                 }
+                eventRecord.Dispose();
             }
             Console.WriteLine("Total Records Counts : " + allEventDictionary.Count);
             makeAPICall(allEventDictionary);

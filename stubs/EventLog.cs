@@ -1,5 +1,5 @@
-// Stand-in for the Windows event log, built off Windows: reads the file named by EVENTLOG_XML,
-// as `wevtutil qe <log> /f:RenderedXml /e:Events` writes it.
+// Stand-in for the Windows event log off Windows: reads EVENTLOG_XML, a file as
+// `wevtutil qe <log> /f:RenderedXml /e:Events` writes it.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -13,14 +13,10 @@ namespace System.Diagnostics.Eventing.Reader
     {
         internal string Path, Query;
 
-        public EventLogQuery(string path, PathType pathType, string query)
-        {
-            Path = path;
-            Query = query;
-        }
+        public EventLogQuery(string path, PathType pathType, string query) => (Path, Query) = (path, query);
     }
 
-    public class EventLogReader
+    public class EventLogReader : IDisposable
     {
         private readonly Queue<EventRecord> events;
 
@@ -35,9 +31,11 @@ namespace System.Diagnostics.Eventing.Reader
         {
             return events.Count > 0 ? events.Dequeue() : null;
         }
+
+        public void Dispose() { }
     }
 
-    public class EventRecord
+    public class EventRecord : IDisposable
     {
         private static readonly XNamespace ns = "http://schemas.microsoft.com/win/2004/08/events/event";
         private readonly string message;
@@ -59,10 +57,12 @@ namespace System.Diagnostics.Eventing.Reader
         public string MachineName { get; }
         public string LogName { get; }
 
-        // The XML parser reads Windows' CRLF line ends as LF.
+        // XML parsing turns CRLF into LF.
         public string FormatDescription()
         {
             return message?.Replace("\n", "\r\n");
         }
+
+        public void Dispose() { }
     }
 }

@@ -1,4 +1,4 @@
-"""Stand-in for the records server's check.php: python3 stubs/check_server.py PORT (on 127.0.0.1)."""
+"""Stand-in for the records server's check.php: python3 stubs/check_server.py PORT."""
 import json
 import sys
 from http.server import BaseHTTPRequestHandler, HTTPServer
